@@ -233,6 +233,22 @@ namespace realtime_biometric_v2
                 Console.WriteLine("{0} Failed: {2}:{3}", name, name, ip, port);
             }
         }
+        static void realtime_worker(Object param)
+        {
+            Device device = (Device)param;
+            CZKEM axCZKEM1 = new CZKEM();
+
+            bool connected_dev = axCZKEM1.Connect_Net(device.ip, device.port);
+            if (connected_dev && axCZKEM1.RegEvent(1, 65535))
+            {
+                axCZKEM1.OnAttTransactionEx += new _IZKEMEvents_OnAttTransactionExEventHandler(z_OnAttTransactionEx);
+                Console.WriteLine(device.name + " Connected for real time!");
+            }
+            else
+            {
+                Console.WriteLine("{0} Failed: {1}:{2}", device.name, device.ip, device.port);
+            }
+        }
         static void Main(string[] args)
         {
             /*
@@ -281,7 +297,7 @@ namespace realtime_biometric_v2
                 string user = str_sql_config[2].Trim();
                 string pass = str_sql_config[3].Trim();
 
-                hostInfo = new HostInfo(host, db, user, pass);
+                hostInfo = new HostInfo(host, user, pass, db);
 
             } else
             {
