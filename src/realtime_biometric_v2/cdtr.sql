@@ -1,0 +1,4 @@
+CREATE TABLE IF NOT EXISTS cdtr (
+    enroll VARCHAR(32) NOT NULL,
+    date_t DATETIME NOT NULL
+);
