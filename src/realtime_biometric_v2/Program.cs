@@ -227,6 +227,7 @@ namespace realtime_biometric_v2
                     }
                     write_to_sql(emp_list, name);
                 }
+                axCZKEM1.Disconnect();
             }
             else
             {

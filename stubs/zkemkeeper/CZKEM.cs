@@ -33,6 +33,11 @@ namespace zkemkeeper
             }
         }
 
+        public void Disconnect()
+        {
+            reader.Close();
+        }
+
         public bool ReadGeneralLogData(int dwMachineNumber)
         {
             try
