@@ -327,7 +327,7 @@ namespace realtime_biometric_v2
             {
                 loop();
                 
-                    Thread.Sleep(1000);
+                    Thread.Sleep(1000 - DateTime.Now.Millisecond);
             }
         }
         static void sql_realtime(Object param)
