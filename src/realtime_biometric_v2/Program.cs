@@ -124,14 +124,14 @@ namespace realtime_biometric_v2
                 Console.WriteLine(name + " Pushing data to storage");
                 int n = data.Count;
 
-                string c = DateTime.Now.ToString("yyyy-MM-dd");
-                string[] raw_date = c.Split('-');
+                string today = DateTime.Now.ToString("yyyy-MM-dd");
+                string[] raw_date = today.Split('-');
                 int c_day = Convert.ToInt32(raw_date[2]);
-                int ii = 1;
+                int first_day = 1;
 
                 if (c_day > 15)
                 {
-                    ii = 16;
+                    first_day = 16;
                 }
 
                 for (int i = 0; i < n; i++)
@@ -142,7 +142,7 @@ namespace realtime_biometric_v2
                     string date_only_t = data[i].date_only;
 
                     bool in_range = false;
-                    for (int j= ii; j <= c_day; j++)
+                    for (int j= first_day; j <= c_day; j++)
                     {
                         string id = raw_date[0] + "-" + raw_date[1] + "-" + zero(j);
 
@@ -160,11 +160,11 @@ namespace realtime_biometric_v2
                         command.Parameters.AddWithValue("@time", time_t);
                         MySqlDataReader reader = command.ExecuteReader();
 
-                        bool data_is_valid = reader.Read();
+                        bool already_stored = reader.Read();
 
                         reader.Close();
 
-                        if (!data_is_valid)
+                        if (!already_stored)
                         {
                             command = new MySqlCommand("insert into cdtr(enroll, date_t) values(@enroll, @date)", sqlConnection);
                             command.Parameters.AddWithValue("@enroll", uid);
@@ -262,17 +262,17 @@ namespace realtime_biometric_v2
             dev_list = new List<Device>();
             time_list = new List<TimeInfo>();
 
-            string[] device_list;
+            string[] device_fields;
             for (; i < configs.Length; i++)
             {
                 string conf = configs[i];
-                device_list = conf.Split(';');
+                device_fields = conf.Split(';');
 
-                if (device_list.Length > 2)
+                if (device_fields.Length > 2)
                 {
-                    string name = device_list[0];
-                    string ip = device_list[1];
-                    int port = Convert.ToInt32(device_list[2]);
+                    string name = device_fields[0];
+                    string ip = device_fields[1];
+                    int port = Convert.ToInt32(device_fields[2]);
 
                     dev_list.Add(new Device(name, ip, port));
                 }
