@@ -215,14 +215,12 @@ namespace realtime_biometric_v2
                     while (axCZKEM1.SSR_GetGeneralLogData(1, out dwEnrollNumber, out dwVerifyMode,
                                 out dwInOutMode, out dwYear, out dwMonth, out dwDay, out dwHour, out dwMinute, out dwSecond, ref dwWorkcode))
                     {
-                        string sdwEnrollNumber = dwEnrollNumber;
-
                         
                         string t_date = (zero(dwYear) + "-" + zero(dwMonth) + "-" + zero(dwDay) + " " + zero(dwHour) + ":" + zero(dwMinute) + ":" + zero(dwSecond));
                         string t_time = (zero(dwYear) + "-" + zero(dwMonth) + "-" + zero(dwDay) + " " + zero(dwHour) + ":" + zero(dwMinute));
                         string t_date_only = (zero(dwYear) + "-" + zero(dwMonth) + "-" + zero(dwDay));
 
-                        EmpInfo empi = new EmpInfo(sdwEnrollNumber, t_date, t_time, t_date_only);
+                        EmpInfo empi = new EmpInfo(dwEnrollNumber, t_date, t_time, t_date_only);
                         emp_list.Add(empi);
                     }
                     write_to_sql(emp_list, name);
@@ -282,7 +280,7 @@ namespace realtime_biometric_v2
 
             for (; i < time_config.Length; i++)
             {
-                time_list.Add(new TimeInfo(time_config[i].ToString()));
+                time_list.Add(new TimeInfo(time_config[i]));
             }
 
 
@@ -358,12 +356,11 @@ namespace realtime_biometric_v2
 
         private static void z_OnAttTransactionEx(string EnrollNumber, int IsInValid, int AttState, int VerifyMethod, int Year, int Month, int Day, int Hour, int Minute, int Second, int WorkCode)
         {
-            string sdwEnrollNumber = EnrollNumber;
             string t_date = (zero(Year) + "-" + zero(Month) + "-" + zero(Day) + " " + zero(Hour) + ":" + zero(Minute) + ":" + zero(Second));
             string t_time = (zero(Year) + "-" + zero(Month) + "-" + zero(Day) + " " + zero(Hour) + ":" + zero(Minute));
 
             Thread th = new Thread(sql_realtime);
-            th.Start(new EmpInfo(sdwEnrollNumber, t_date, t_time, t_date));
+            th.Start(new EmpInfo(EnrollNumber, t_date, t_time, t_date));
 
         }
         static void loop()
